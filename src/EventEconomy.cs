@@ -56,7 +56,7 @@ internal sealed class EventEconomy(Plugin owner)
         // Pays only for the current target and only once; paid is set after Credit succeeds, so a
         // failed credit leaves the bounty open.
         if (!Contract || paid || target != enemy || !ContractRules.Killed(enemy.isEnemyDead, destroy, enemy.enemyType.destroyOnDeath, enemy.enemyHP)) return;
-        int reward = EconomyRules.Bounty(plugin.Director.Intensity);
+        int reward = EconomyRules.Bounty((float)plugin.Director.Intensity);
         if (!Credit(reward)) return;
         paid = true;
         ActiveEvent active = plugin.Director.Active.FirstOrDefault(e => e.Definition.Kind == "bounty");

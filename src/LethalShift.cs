@@ -282,7 +282,7 @@ namespace HostEventsChat {
         /// Clears Instance only if it still points here, so another plugin instance is left
         /// untouched.
         /// </summary>
-        internal void Shutdown(){eventsWindow?.Dispose();Director?.Disconnect();Audit?.Save();harmony?.UnpatchSelf();if(Instance==this)Instance=null;pending.Clear();}
+        internal void Shutdown(){eventsWindow?.Dispose();Director?.Disconnect();Audit?.Save();harmony?.UnpatchAll(harmony.Id);if(Instance==this)Instance=null;pending.Clear();}
         internal void RuntimeOnGUI() {
             if(!pausePanel.Value||!IsHost||StartOfRound.Instance==null)return;
             // Looks for the quick menu at most every 2 s until found.
