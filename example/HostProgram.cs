@@ -81,7 +81,7 @@ namespace HostExample
                     RoundManager.Instance.SwitchPower(true); Console.WriteLine("BREAKER power=" + breaker.isPowerOn); break;
                 case "menu": UnityEngine.Object.FindObjectOfType<QuickMenuManager>().isMenuOpen = true; EngineLoop.Frame(); Print(); return true;
                 case "click":
-                    if (!GUI.LastPass.Contains("[" + rest + "]")) { Console.WriteLine("no button " + rest); return true; }
+                    if (!GUI.LastPass.Any(l => l.Split("  ").Contains("[" + rest + "]"))) { Console.WriteLine("no button " + rest); return true; }
                     GUI.Click(rest); EngineLoop.Frame(); EngineLoop.Frame(); Print(); return true;
                 case "drag": GUI.Drag(Number(1), Number(2)); EngineLoop.Frame(); EngineLoop.Frame(); Print(); return true;
                 case "leave": Round.ShipLeave(); break;

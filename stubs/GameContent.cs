@@ -1,9 +1,9 @@
 /*
  * Stand-in for the game's content, shared by the example and the tests: three moons (the company,
- * Experimentation with every enemy the catalogue names and RadMech nests, Assurance with a few),
- * their enemy types, scrap (one- and two-handed), the tools the plug-in names, Landmine and Turret
- * hazards, the ship with terminal, lights, teleporter and dropship, and four players, the host
- * first. BuildFacility lays out a landing's flat facility: vents, AI nodes inside and out, the
+ * Experimentation with every enemy the catalogue names and RadMech nests, Assurance with a few and
+ * RadMech listed but no nests), their enemy types, scrap (one- and two-handed), the tools the
+ * plug-in names, Landmine and Turret hazards, the ship with terminal, lights, teleporter and
+ * dropship, and four players, the host first. BuildFacility lays out a landing's flat facility: vents, AI nodes inside and out, the
  * entrance, a breaker box, locked doors, big doors and powered lights.
  */
 using System;
@@ -95,7 +95,7 @@ public static class GameContent
             name = "AssuranceLevel", PlanetName = "220 Assurance", sceneName = "Level2Assurance", minScrap = 8, maxScrap = 12,
             maxEnemyPowerCount = 6, maxOutsideEnemyPowerCount = 6,
             spawnableScrap = scrap.Take(4).Select(i => new SpawnableItemWithRarity(i, 25)).ToList(),
-            Enemies = Rarity(10, bug, blob, crawler, spring, masked), OutsideEnemies = Rarity(20, dog, hawk), indoorMapHazards = new[] { mines, turrets }
+            Enemies = Rarity(10, bug, blob, crawler, spring, masked), OutsideEnemies = Rarity(20, dog, hawk, radMech), indoorMapHazards = new[] { mines, turrets }
         };
 
         var start = Spawned<StartOfRound>("StartOfRound", Vector3.zero);
