@@ -138,8 +138,12 @@ namespace BepInEx.Configuration
                 }
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
+        /// <summary>
+        /// A setting bound twice is the same entry.
+        /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
+            if (entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> bound) return bound;
             var entry = new ConfigEntry<T>(this) { Section = section, Key = key, Description = configDescription, Default = defaultValue };
             entry.Boxed = defaultValue;
             if (read.TryGetValue((section, key), out var text))
