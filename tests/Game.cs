@@ -38,19 +38,19 @@ namespace HostEventsTests
         static string Take() { string text = output.ToString(); output.GetStringBuilder().Clear(); return text; }
 
         /// <summary>
-        /// Back in orbit over Experimentation on day 0, hosting, with default settings.
+        /// Back in orbit over Experimentation on the given day with map seed 1234, hosting a new
+        /// lobby, with default settings.
         /// </summary>
         public static void Fresh(int day = 0)
         {
-            if (!Unity.Netcode.NetworkManager.Singleton.IsHost) HostProgram.Execute("host on");
             while (Round.travellingToNewLevel) EngineLoop.Frame();
             EngineLoop.Run(0.2f);
             if (Round.shipHasLanded) HostProgram.Execute("leave");
-            EngineLoop.Run(0.5f);
+            HostProgram.Execute("host off"); HostProgram.Execute("host on");
             LoadedPlugin.ForceNext.Value = ""; LoadedPlugin.Language.Value = ModLanguage.Russian; LoadedPlugin.EventsEnabled.Value = true; LoadedPlugin.AddonChance.Value = 25;
             LoadedPlugin.ExperimentalEscape.Value = LoadedPlugin.ExperimentalInfection.Value = LoadedPlugin.ExperimentalMobile.Value = LoadedPlugin.ExperimentalSwap.Value = false;
             foreach (var e in EventCatalog.All) Switch(e.Id).Value = true;
-            Round.currentLevel = Round.levels[1]; Round.gameStats.daysSpent = day;
+            Round.currentLevel = Round.levels[1]; Round.gameStats.daysSpent = day; Round.randomMapSeed = 1234;
             ShipTerminal.groupCredits = 60;
             Take();
         }

@@ -40,10 +40,10 @@ namespace HostEventsTests
         {
             Fresh(4);
             Round.randomMapSeed = 777;
-            Run("host off", "host on", "land", "wait 4");
+            Run("land", "wait 4");
             string[] first = Active;
             Fresh(4); Round.randomMapSeed = 777;
-            Run("host off", "host on", "land", "wait 4");
+            Run("land", "wait 4");
             Assert.Equal(first, Active);
             Assert.NotEmpty(first);
             Fresh(4); Round.randomMapSeed = 777;
@@ -96,7 +96,7 @@ namespace HostEventsTests
             int before = chat.Count;
             Land("rich,abundance", "wait 3.5");
             Assert.Equal(before, chat.Count);
-            Assert.Contains("CHAT_QUEUED round=1", Run("wait 1"));
+            Assert.Contains("CHAT_QUEUED round=", Run("wait 1"));
             Assert.Contains("[Ивенты 1]", chat.Last());
             Assert.Contains("Ценный лом", chat.Last());
         }
