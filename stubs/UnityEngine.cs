@@ -44,11 +44,10 @@ namespace UnityEngine
             if (go != null) go.scene = SceneManager.Persistent;
         }
         /// <summary>
-        /// Copies a ScriptableObject's fields, or a GameObject with every component.
+        /// Copies a ScriptableObject's fields.
         /// </summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is GameObject go) return go.CloneAt(go.transform.position, go.transform.rotation) as T;
             var copy = (T)original.MemberwiseClone();
             copy.id = ++nextId; copy.name = original.name + "(Clone)";
             return copy;

@@ -112,9 +112,10 @@ namespace HostEventsTests
             Assert.Contains("POWER_LOCK event=dark_start", log);
             Assert.Contains("POWER_REPAIR_BLOCKED", log);
             Assert.False(breaker.isPowerOn);
-            log = Run("wait 60");
+            log = Run("wait 60", "leave");
             Assert.Contains("POWER_UNLOCK event=dark_start", log);
             Assert.True(breaker.isPowerOn);
+            Assert.Contains("  dark_start: CONFIRMED", File.ReadAllText(Path.Combine(Folder, "BepInEx", "HostEvents-audit.txt")));
         }
 
         [Fact]
