@@ -15,10 +15,10 @@ namespace HostEventsChat
         public static List<EventDef> Attach(List<EventDef> plan, int seed, int day, Func<EventDef, bool> available, ISet<string> previous, int chance)
         {
             Random rng = new Random(unchecked(seed * 31 + 0x41444F));
+            var families = new HashSet<string>(EventCatalog.All.Where(e => previous.Contains(e.Id)).Select(e => e.Family));
             // Chance 25 attaches a first add-on on 25 of 100 draws and a second on 25 of 300.
             for (int slot = 0; slot < 2 && rng.Next(slot == 0 ? 100 : 300) < chance; slot++)
             {
-                var families = new HashSet<string>(EventCatalog.All.Where(e => previous.Contains(e.Id)).Select(e => e.Family));
                 var candidates = EventCatalog.All.Where(e => e.IsAddon && e.MinDay <= day && available(e) && plan.All(p => EventCatalog.CompatiblePair(p, e))).ToList();
                 var fresh = candidates.Where(e => !previous.Contains(e.Id) && !families.Contains(e.Family)).ToList();
                 if (fresh.Count > 0) candidates = fresh;

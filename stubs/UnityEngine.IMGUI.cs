@@ -57,7 +57,6 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
         static readonly List<string> lines = new();
-        static List<string> pass = new();
         static bool row, rowStart, released;
         static string click;
         static Vector2? drag;
