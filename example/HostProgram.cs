@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Linq;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
+using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -89,7 +90,10 @@ namespace HostExample
                 case "host":
                     if (words[1] == "off") NetworkManager.Singleton.Shutdown(); else NetworkManager.Singleton.StartHost();
                     break;
-                case "quit": EngineLoop.Quit(); Console.WriteLine("QUIT"); return false;
+                case "quit":
+                    EngineLoop.Quit();
+                    Console.WriteLine("QUIT patched_methods=" + Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Count > 0));
+                    return false;
                 default: Console.WriteLine("unknown command " + words[0]); return true;
             }
             EngineLoop.Frame();

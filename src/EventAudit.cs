@@ -90,6 +90,7 @@ namespace HostEventsChat
             if (!open) return;
             open = false;
             report.Add($"LANDING {landings} moon={moon}");
+            foreach (var e in plugin.Director.Active) For(e.Definition.Id);
             foreach (var pair in record)
             {
                 string verdict = pair.Value.Errors.Count > 0 ? "ERROR" : pair.Value.Confirmed ? "CONFIRMED" : "NO_EVIDENCE";
@@ -100,7 +101,7 @@ namespace HostEventsChat
         }
         public void Save()
         {
-            try { File.WriteAllLines(Path.Combine(Paths.BepInExRootPath, "HostEvents-audit.txt"), new[] { "HostEvents audit, Lethal Shift 0.5.0" }.Concat(report)); }
+            try { File.WriteAllLines(Path.Combine(Paths.BepInExRootPath, "HostEvents-audit.txt"), new[] { "HostEvents audit, local.hostevents.chat 0.5.0" }.Concat(report)); }
             catch (Exception error) { plugin.LogWarning("AUDIT_SAVE_FAILED " + error.Message); }
         }
         /// <summary>

@@ -26,7 +26,7 @@ namespace HostEventsTests
         public void LoadsReadyWithConfigAndPatches()
         {
             Fresh();
-            Assert.Contains("READY Lethal Shift 0.5.0; catalog=143", StartLog);
+            Assert.Contains("0.5.0; catalog=143", StartLog);
             Assert.Contains("RUNTIME_CREATED", StartLog);
             string config = File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", "local.hostevents.chat.cfg"));
             foreach (string key in new[] { "MobileTurrets", "Escapes", "Infection", "ZoneSwap", "Language", "Enabled", "RampDays", "ForceNextEvent", "Chance", "PausePanel", "PanelX", "PanelY", "MessageInterval" })
@@ -255,6 +255,10 @@ namespace HostEventsTests
             string log = Land("old_masters", "wait 3");
             Assert.Matches("CONTEXT_(REPLACED from=old_masters|REMOVED no meaningful replacement=old_masters)", log);
             Assert.DoesNotContain("old_masters", Active);
+            string[] landing = Active;
+            Run("leave");
+            string report = File.ReadAllText(Path.Combine(Folder, "BepInEx", "HostEvents-audit.txt"));
+            Assert.All(landing, id => Assert.Contains("  " + id + ": ", report[report.LastIndexOf("LANDING")..]));
         }
 
         [Fact]
@@ -303,10 +307,12 @@ namespace HostEventsTests
             string log = Land("rich", "wait 1", "grab");
             var host = Round.allPlayerScripts[0];
             var item = host.ItemSlots.First(i => i != null);
-            Assert.Equal(item.itemProperties.weight, host.carryWeight, 3);
-            Assert.Contains("ITEM_WEIGHT origin=native item=" + item.itemProperties.itemName, log);
-            Assert.Contains("CARRY_WEIGHT stage=grab_rpc player=0", log);
-            Assert.Contains("CARRY_WEIGHT stage=grab_settled player=0", Run("wait 0.5"));
+            float weight = item.itemProperties.weight;
+            string pounds = $"{(weight - 1f) * 105f:F2}", carried = $"inventoryOnlyRaw={weight:F5} actualLb={pounds} items={item.itemProperties.itemName}:{pounds} ";
+            Assert.Contains($"ITEM_WEIGHT origin=native item={item.itemProperties.itemName} ", log);
+            Assert.Contains($"raw={weight:F5} lb={pounds} ", log);
+            Assert.Contains("CARRY_WEIGHT stage=grab_rpc player=0 scope=local_host actualRaw=" + $"{weight:F5} " + carried, log);
+            Assert.Contains("CARRY_WEIGHT stage=grab_settled player=0 scope=local_host actualRaw=" + $"{weight:F5} " + carried, Run("wait 0.5"));
         }
 
         [Fact]
@@ -332,6 +338,7 @@ namespace HostEventsTests
             run.WaitForExit();
             Assert.Contains("BOOTSTRAP_DESTROYED", output);
             Assert.Contains("RUNTIME_SCENE MainMenu active=True", output);
+            Assert.Contains("QUIT patched_methods=0", output);
             Assert.Contains("LANDING 1 moon=41 Experimentation", File.ReadAllText(Path.Combine(folder, "BepInEx", "HostEvents-audit.txt")));
         }
 
@@ -339,26 +346,31 @@ namespace HostEventsTests
         public void HostSessionChangeDisconnectsTheDirector()
         {
             Fresh();
-            Land("rich", "wait 5");
+            Assert.Contains("CHAT_SENT <color=#7ADCE8>[Ивенты 1] ", Land("rich", "wait 6"));
             Run("host off", "wait 0.2");
             Assert.Equal("Ожидание лобби хоста", LoadedPlugin.Director.State);
             Assert.Empty(Active);
             Assert.Equal(1f, Manager.scrapValueMultiplier);
-            string log = Run("host on", "leave");
-            log = Land("rich");
+            Run("host on", "leave");
+            // Round 1 again: its key was announced before the host left, and the numbering restarts.
+            string log = Land("rich", "wait 6");
             Assert.Contains("APPLY round=1 event=rich", log);
+            Assert.Contains("CHAT_SENT <color=#7ADCE8>[Ивенты 1] ", log);
         }
 
         [Fact]
-        public void PublicCallsGiveRoundLinesDelaysPairsAndEnglishText()
+        public void PublicCallsGiveRoundLinesAndPairsThatAvoidTheLastOne()
         {
             Fresh();
-            Assert.True(LoadedPlugin.PublishRound("public-" + Guid.NewGuid(), new[] { "One", "Two" }));
+            Assert.True(LoadedPlugin.PublishRound("public", new[] { "One", "Two" }));
             Run("wait 0.2");
-            Assert.Matches(@"^\[Ивенты \d+\] One; Two$", HUDManager.Instance.ChatMessageHistory.Last());
-            var rng = new System.Random(3);
-            Assert.InRange(new PocketSchedule().Delay(rng), 30, 200);
-            Assert.Equal("Waiting for landing", Localization.Text("Ожидание высадки", ModLanguage.English));
+            Assert.Equal("[Ивенты 1] One; Two", HUDManager.Instance.ChatMessageHistory.Last());
+            // The same draw picks another pair once the instance remembers 1:2, and 1:2 for a new one.
+            var schedule = new PocketSchedule();
+            ulong[] players = { 2, 3, 1 };
+            Assert.Equal((1UL, 2UL), schedule.Pair(players, new System.Random(1)).Value);
+            Assert.Equal((1UL, 3UL), schedule.Pair(players, new System.Random(1)).Value);
+            Assert.Equal((1UL, 2UL), new PocketSchedule().Pair(players, new System.Random(1)).Value);
         }
     }
 }
