@@ -308,11 +308,12 @@ namespace HostEventsTests
             var host = Round.allPlayerScripts[0];
             var item = host.ItemSlots.First(i => i != null);
             float weight = item.itemProperties.weight;
-            string pounds = $"{(weight - 1f) * 105f:F2}", carried = $"inventoryOnlyRaw={weight:F5} actualLb={pounds} items={item.itemProperties.itemName}:{pounds} ";
+            string pounds = $"{(weight - 1f) * 105f:F2}";
+            string carried = $"player=0 scope=local_host actualRaw={weight:F5} inventoryOnlyRaw={weight:F5} actualLb={pounds} items={item.itemProperties.itemName}:{pounds} ";
             Assert.Contains($"ITEM_WEIGHT origin=native item={item.itemProperties.itemName} ", log);
             Assert.Contains($"raw={weight:F5} lb={pounds} ", log);
-            Assert.Contains("CARRY_WEIGHT stage=grab_rpc player=0 scope=local_host actualRaw=" + $"{weight:F5} " + carried, log);
-            Assert.Contains("CARRY_WEIGHT stage=grab_settled player=0 scope=local_host actualRaw=" + $"{weight:F5} " + carried, Run("wait 0.5"));
+            Assert.Contains("CARRY_WEIGHT stage=grab_rpc " + carried, log);
+            Assert.Contains("CARRY_WEIGHT stage=grab_settled " + carried, Run("wait 0.5"));
         }
 
         [Fact]
