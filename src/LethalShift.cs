@@ -91,7 +91,7 @@ namespace HostEventsChat {
         }
         public void Outdoor(ActiveEvent active,RoundManager rm,float elapsed,int seed){
             // Waits 15 s into the round and retries every 4 s until a wave succeeds or the event
-            // is replaced.
+            // is replaced; only an event that has spawned no wave yet is replaced.
             if(active.Finished||elapsed<active.NextAttempt||elapsed<15||!plugin.Director.Ledger.Ready)return;active.NextAttempt=elapsed+4;int tier=active.Definition.Tier;
             // Tier 3 runs a second wave, but only once 150 s have passed.
             if(tier==3&&active.Spawned>0&&elapsed<150)return;
@@ -122,7 +122,7 @@ namespace HostEventsChat {
             }
             // Tiers 1 and 2 finish after one successful wave, tier 3 after two.
             if(spawned>0){plugin.Director.Ledger.Sync(rm);active.Spawned++;active.Status=plugin.T("Лут снаружи: ","Outdoor loot: ")+spawned;active.Finished=tier<3||active.Spawned>=2;plugin.LogInfo("OUTDOOR_LOOT event="+active.Definition.Id+" wave="+active.Spawned+" items="+spawned);plugin.Audit.Signal(active.Definition.Id,"outdoor_loot="+spawned+"; wave="+active.Spawned,true);}
-            else if(elapsed>90)plugin.Director.ReplaceRuntime(active,"no outdoor loot positions");
+            else if(elapsed>90&&active.Spawned==0)plugin.Director.ReplaceRuntime(active,"no outdoor loot positions");
         }
         /// <summary>
         /// Returns null when the level has no usable scrap or the prefab lacks a GrabbableObject;
