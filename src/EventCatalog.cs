@@ -182,15 +182,15 @@ namespace HostEventsChat
             bool Light(string k) { return k == "dark" || k == "outage" || k == "unstable"; }
             if (a.Family == b.Family)
                 return false;
-            // When either side is a swap, swap holds the other side (or a swap if both are), and
+            // When either side is a swap, other holds the partner (a swap if both are), and
             // that side must not touch inside or outside enemy spawning in any of the listed ways;
             // the prefix tests cover every inside_ and outside_ kind.
             if (a.Kind == "swap" || b.Kind == "swap")
             {
-                EventDef swap = a.Kind == "swap" ? b : a;
-                if (swap.Kind == "swap" || swap.Kind == "only" || swap.Kind == "enemy" || swap.Kind == "wave" || swap.Kind == "escape" ||
-                    swap.Kind == "mobile_turrets" || swap.Kind == "infection" || swap.Kind.StartsWith("inside_", StringComparison.Ordinal) ||
-                    swap.Kind.StartsWith("outside_", StringComparison.Ordinal) || new[] { "nesting", "forest", "early_hunt", "old_masters", "last_push" }.Contains(swap.Kind))
+                EventDef other = a.Kind == "swap" ? b : a;
+                if (other.Kind == "swap" || other.Kind == "only" || other.Kind == "enemy" || other.Kind == "wave" || other.Kind == "escape" ||
+                    other.Kind == "mobile_turrets" || other.Kind == "infection" || other.Kind.StartsWith("inside_", StringComparison.Ordinal) ||
+                    other.Kind.StartsWith("outside_", StringComparison.Ordinal) || new[] { "nesting", "forest", "early_hunt", "old_masters", "last_push" }.Contains(other.Kind))
                     return false;
             }
             if ((a.Kind == "addon_hidden" && b.Kind == "bounty") || (b.Kind == "addon_hidden" && a.Kind == "bounty"))
@@ -228,27 +228,27 @@ namespace HostEventsChat
             }
             if ((a.Kind == "sale" && b.Kind == "inside_less") || (b.Kind == "sale" && a.Kind == "inside_less"))
                 return false;
-            // enemy is the only side and other the partner. Two only events, an only plus an enemy
+            // only is the only side and other the partner. Two only events, an only plus an enemy
             // bias, or an only plus inside_less never mix.
             if (a.Kind == "only" || b.Kind == "only")
             {
-                EventDef enemy = a.Kind == "only" ? a : b;
+                EventDef only = a.Kind == "only" ? a : b;
                 EventDef other = a.Kind == "only" ? b : a;
                 // Bounty and trophies kinds are refused with an only event for these three
                 // targets.
-                if ((other.Kind == "bounty" || other.Kind == "trophies") && (enemy.Target == "Spring" || enemy.Target == "Jester" || enemy.Target == "Blob"))
+                if ((other.Kind == "bounty" || other.Kind == "trophies") && (only.Target == "Spring" || only.Target == "Jester" || only.Target == "Blob"))
                     return false;
                 if (other.Kind == "only" || other.Kind == "enemy" || other.Kind == "inside_less")
                     return false;
                 // A wave is allowed with an only event only when both name the same Target.
                 // Example: only_bugs with hoarder_town passes, only_bugs with all_fleas fails.
-                if (other.Kind == "wave" && other.Target != enemy.Target)
+                if (other.Kind == "wave" && other.Target != only.Target)
                     return false;
                 // mobile_turrets fits an only event only when its target is Spring, and infection
                 // only when it is Masked.
-                if (other.Kind == "mobile_turrets" && enemy.Target != "Spring")
+                if (other.Kind == "mobile_turrets" && only.Target != "Spring")
                     return false;
-                if (other.Kind == "infection" && enemy.Target != "Masked")
+                if (other.Kind == "infection" && only.Target != "Masked")
                     return false;
             }
             if ((a.Kind == "short_day" && b.Kind == "long_day") || (a.Kind == "long_day" && b.Kind == "short_day"))

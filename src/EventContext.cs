@@ -94,16 +94,16 @@ namespace HostEventsChat
                                                                   terminal.buyableItemsList[index].spawnPrefab.GetComponent<KnifeItem>() != null));
                 for (int i = 0; i < terminal.buyableItemsList.Length; i++)
                 {
-                    Item route = terminal.buyableItemsList[i];
-                    if (route == null || route.spawnPrefab == null)
+                    Item buyable = terminal.buyableItemsList[i];
+                    if (buyable == null || buyable.spawnPrefab == null)
                         continue;
-                    if (route.spawnPrefab.GetComponent<Shovel>() == null && route.spawnPrefab.GetComponent<KnifeItem>() == null)
+                    if (buyable.spawnPrefab.GetComponent<Shovel>() == null && buyable.spawnPrefab.GetComponent<KnifeItem>() == null)
                         continue;
                     int pct = terminal.itemSalesPercentages != null && i < terminal.itemSalesPercentages.Length ? terminal.itemSalesPercentages[i] : 100;
                     // Price is scaled by the item's sale percentage, 100 when none is listed.
                     // Example: worth 30 at 50% needs 15 credits, and the dropship must hold fewer
                     // than 12 items.
-                    if (terminal.groupCredits >= (int)(route.creditsWorth * (pct / 100f)) && terminal.numberOfItemsInDropship < 12)
+                    if (terminal.groupCredits >= (int)(buyable.creditsWorth * (pct / 100f)) && terminal.numberOfItemsInDropship < 12)
                         result.CanBuyWeapon = true;
                 }
             }

@@ -69,13 +69,13 @@ internal sealed class EventEconomy(Plugin owner)
     {
         bool coupon = !couponUsed && plugin.Director.Active.Any(e => e.Definition.Kind == "addon_cashback");
         if ((!Sale && !coupon) || terminal.orderedItemsFromTerminal.Count <= ordersBefore) return;
-        // The local paid is what this purchase cost, never below zero; a coupon refund is capped
+        // spent is what this purchase cost, never below zero; a coupon refund is capped
         // at 30, so spending 45 returns 30 and spending 20 returns 20.
-        int paid = Math.Max(0, creditsBefore - terminal.groupCredits);
-        int refund = Sale ? EconomyRules.Cashback(paid) : Math.Min(30, paid);
+        int spent = Math.Max(0, creditsBefore - terminal.groupCredits);
+        int refund = Sale ? EconomyRules.Cashback(spent) : Math.Min(30, spent);
         if (refund <= 0 || !Credit(refund)) return;
         plugin.PublishNotice(plugin.T($"[Скидка] Возврат: {refund}", $"[Sale] Cashback: {refund}"));
-        plugin.LogInfo($"CASHBACK paid={paid} returned={refund}");
+        plugin.LogInfo($"CASHBACK paid={spent} returned={refund}");
         // The coupon is marked used only after its refund was credited.
         if (coupon) { couponUsed = true; plugin.Audit.Signal("purchase_coupon", "coupon_refund=" + refund, true); return; }
         plugin.Audit.Signal("black_friday", "cashback=" + refund, true);

@@ -56,7 +56,7 @@ namespace HostEventsChat
             // waits three seconds.
             active.NextAttempt = elapsed + 3f;
             int tier = d.Tier;
-            float ship = TimeOfDay.Instance.normalizedTimeOfDay;
+            float timeOfDay = TimeOfDay.Instance.normalizedTimeOfDay;
             if (d.Kind.StartsWith("addon_", StringComparison.Ordinal))
             {
                 // addon_flicker waits until 90 s have elapsed, and every other add-on waits until
@@ -172,7 +172,7 @@ namespace HostEventsChat
                 }
                 // Tier 2 waits for time of day 0.45, and tier 1 waits for 60 s elapsed. Other
                 // tiers wait for 0.3 for the first blackout and 0.65 for the second.
-                bool eligible = tier == 2 ? ship >= 0.45f : tier == 1 ? elapsed >= 60f : ship >= (active.Spawned == 0 ? 0.3f : 0.65f);
+                bool eligible = tier == 2 ? timeOfDay >= 0.45f : tier == 1 ? elapsed >= 60f : timeOfDay >= (active.Spawned == 0 ? 0.3f : 0.65f);
                 if (!eligible) return true;
                 plugin.Director.ShipPower.Begin(tier, tier == 1 ? 60 : 90);
                 active.Spawned++;
@@ -269,14 +269,14 @@ namespace HostEventsChat
             {
                 // The threshold rises by 0.25 per wave; for example, tier 2 waves come at 0.3 and
                 // 0.55.
-                target = tier; due = ship >= (tier == 2 ? 0.3f : tier == 1 ? 0.5f : 0.2f) + active.Spawned * 0.25f;
+                target = tier; due = timeOfDay >= (tier == 2 ? 0.3f : tier == 1 ? 0.5f : 0.2f) + active.Spawned * 0.25f;
             }
             if (d.Kind == "early_hunt")
             {
                 target = tier; size = tier == 2 ? (active.Spawned == 0 ? 2 : 1) : tier == 1 ? 1 : 2;
                 // Tier 3's third wave waits for time of day 0.65. Other waves wait for 60 s (tier
                 // 3) or 75 s, plus 120 s per earlier wave.
-                due = tier == 3 && active.Spawned == 2 ? ship >= 0.65f : elapsed >= (tier == 3 ? 60 : 75) + active.Spawned * 120;
+                due = tier == 3 && active.Spawned == 2 ? timeOfDay >= 0.65f : elapsed >= (tier == 3 ? 60 : 75) + active.Spawned * 120;
             }
             if (d.Kind == "old_masters")
             {
@@ -284,11 +284,11 @@ namespace HostEventsChat
             }
             if (d.Kind == "last_push")
             {
-                target = tier == 1 ? 1 : 2; size = 2; due = ship >= (tier == 2 ? 0.58f : tier == 1 ? 0.68f : 0.55f) + active.Spawned * 0.18f;
+                target = tier == 1 ? 1 : 2; size = 2; due = timeOfDay >= (tier == 2 ? 0.58f : tier == 1 ? 0.68f : 0.55f) + active.Spawned * 0.18f;
             }
             if (active.Spawned >= target) { active.Finished = true; return true; }
             // No wave is spawned once the time of day passes 0.92.
-            if (!due || ship > 0.92f) return true;
+            if (!due || timeOfDay > 0.92f) return true;
             if (d.Kind == "old_masters" && !rm.enemyNestSpawnObjects.Any(n => n != null && n.enemyType.enemyName == "RadMech"))
             {
                 // Another birth path may have acquired every nest earlier. A declared completion must

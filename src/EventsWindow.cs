@@ -112,37 +112,37 @@ internal sealed class EventsWindow : IDisposable
         // The scroll area spans y 70..399 and leaves room for the fixed footer drawn after it.
         GUILayout.BeginArea(new Rect(15f, 70f, 322f, 329f));
         scroll = GUILayout.BeginScrollView(scroll, GUIStyle.none, GUI.skin.verticalScrollbar);
-        EventDirector Hosts = plugin.Director;
-        GUILayout.Label(L(Hosts.State).ToUpperInvariant(), badge);
+        EventDirector director = plugin.Director;
+        GUILayout.Label(L(director.State).ToUpperInvariant(), badge);
         GUILayout.Space(6f);
         if (GUILayout.Button(T("ПРОВЕРИТЬ ВСЕ ИВЕНТЫ", "CHECK ALL EVENTS"), button)) plugin.Audit.CheckAll();
         if (plugin.Audit.Summary.Length > 0) GUILayout.Label(plugin.Audit.Summary, muted);
 
-        if (Hosts.Active.Count > 0)
+        if (director.Active.Count > 0)
         {
             GUILayout.Space(6f);
             GUILayout.BeginHorizontal();
             // Days is shown one-based.
-            GUILayout.Label(T($"ДЕНЬ {Hosts.Days + 1}", $"DAY {Hosts.Days + 1}"), muted);
+            GUILayout.Label(T($"ДЕНЬ {director.Days + 1}", $"DAY {director.Days + 1}"), muted);
             GUILayout.FlexibleSpace();
-            GUILayout.Label(T($"НАКАЛ {Hosts.Intensity:P0}", $"INTENSITY {Hosts.Intensity:P0}"), muted);
+            GUILayout.Label(T($"НАКАЛ {director.Intensity:P0}", $"INTENSITY {director.Intensity:P0}"), muted);
             GUILayout.EndHorizontal();
             Rect strip = GUILayoutUtility.GetRect(1f, 4f, GUILayout.ExpandWidth(true));
             Fill(new Rect(strip.x, strip.y, strip.width, strip.height), new Color(.20f, .12f, .05f));
             // The orange fill is proportional to Intensity: 0.35 fills 35% of the strip and shows
             // as 35% through P0.
-            Fill(new Rect(strip.x, strip.y, strip.width * (float)Hosts.Intensity, strip.height), orange);
+            Fill(new Rect(strip.x, strip.y, strip.width * (float)director.Intensity, strip.height), orange);
         }
 
         GUILayout.Space(12f);
-        if (Hosts.Active.Count == 0)
+        if (director.Active.Count == 0)
         {
             GUILayout.Label(T("ОЖИДАНИЕ СИГНАЛА", "AWAITING SIGNAL"), eventTitle);
             GUILayout.Space(7f);
             GUILayout.Label(T("Список обновится при высадке на луну. На Компании события не запускаются.", "The list updates when you land on a moon. No events at the Company."), body);
         }
-        if (Hosts.SummaryHidden) GUILayout.Label(T("СВОДКА НЕДОСТУПНА", "BRIEFING UNAVAILABLE"), eventTitle);
-        foreach (ActiveEvent active in Hosts.VisibleEvents)
+        if (director.SummaryHidden) GUILayout.Label(T("СВОДКА НЕДОСТУПНА", "BRIEFING UNAVAILABLE"), eventTitle);
+        foreach (ActiveEvent active in director.VisibleEvents)
         {
             bool bad = active.Definition.Harmful;
             // The addon label wins over the hazard/benefit label.
@@ -155,9 +155,9 @@ internal sealed class EventsWindow : IDisposable
             Separator();
         }
         // Compensation shows only when Risk is positive and the briefing is not hidden.
-        if (Hosts.Risk > 0 && !Hosts.SummaryHidden)
+        if (director.Risk > 0 && !director.SummaryHidden)
         {
-            GUILayout.Label(T($"КОМПЕНСАЦИЯ / ЛОМ +{Hosts.Compensation:P0}", $"COMPENSATION / SCRAP +{Hosts.Compensation:P0}"), badge);
+            GUILayout.Label(T($"КОМПЕНСАЦИЯ / ЛОМ +{director.Compensation:P0}", $"COMPENSATION / SCRAP +{director.Compensation:P0}"), badge);
             GUILayout.Space(8f);
         }
 
@@ -172,10 +172,10 @@ internal sealed class EventsWindow : IDisposable
                 if (plugin.Audit.Sequence) plugin.Audit.StopSequence(); else plugin.Audit.StartSequence();
             }
             GUILayout.Label(T("1 ивент / высадка. Отчёт: HostEvents-audit.txt\nВидимость у гостей проверяется отдельно.", "1 event / landing. Report: HostEvents-audit.txt\nGuest visibility needs a separate test."), muted);
-            GUILayout.Label(L(Hosts.Verification), muted);
-            if (Hosts.Active.Count > 0)
-                GUILayout.Label(T($"Генерация: лом {(Hosts.ScrapGenerationSeen ? "OK" : "—")} / ловушки {(Hosts.HazardGenerationSeen ? "OK" : "—")}\nСпавнов замечено: {Hosts.ObservedEnemySpawns}", $"Generation: scrap {(Hosts.ScrapGenerationSeen ? "OK" : "—")} / traps {(Hosts.HazardGenerationSeen ? "OK" : "—")}\nObserved spawns: {Hosts.ObservedEnemySpawns}"), muted);
-            if (GUILayout.Button(T("ПРОВЕРИТЬ ПАРАМЕТРЫ", "CHECK PARAMETERS"), button)) Hosts.Verify("manual");
+            GUILayout.Label(L(director.Verification), muted);
+            if (director.Active.Count > 0)
+                GUILayout.Label(T($"Генерация: лом {(director.ScrapGenerationSeen ? "OK" : "—")} / ловушки {(director.HazardGenerationSeen ? "OK" : "—")}\nСпавнов замечено: {director.ObservedEnemySpawns}", $"Generation: scrap {(director.ScrapGenerationSeen ? "OK" : "—")} / traps {(director.HazardGenerationSeen ? "OK" : "—")}\nObserved spawns: {director.ObservedEnemySpawns}"), muted);
+            if (GUILayout.Button(T("ПРОВЕРИТЬ ПАРАМЕТРЫ", "CHECK PARAMETERS"), button)) director.Verify("manual");
             GUILayout.Space(10f);
             GUILayout.Label(T("ТЕСТ / СЛЕДУЮЩАЯ ВЫСАДКА", "TEST / NEXT LANDING"), muted);
             GUILayout.BeginHorizontal();

@@ -35,7 +35,7 @@ namespace HostEventsChat {
         /// <summary>
         /// Kill position and the enemy type's PowerLevel, waiting to be turned into trophy drops.
         /// </summary>
-        private readonly Queue<(Vector3,float)>pending=new Queue<(Vector3,float)>();
+        private readonly Queue<(Vector3 Position,float Power)>pending=new Queue<(Vector3 Position,float Power)>();
         /// <summary>
         /// Every accepted outdoor point this round, across all waves and retries, used to keep new
         /// points at least 8 units apart.
@@ -71,14 +71,14 @@ namespace HostEventsChat {
             var info=pending.Dequeue();
             // The kill is already dequeued, so a position with no NavMesh point within 4 units is
             // dropped rather than retried.
-            if(!NavMesh.SamplePosition(info.Item1,out var nav,4,-1)||Vector3.Distance(info.Item1,nav.position)>4)return;
+            if(!NavMesh.SamplePosition(info.Position,out var nav,4,-1)||Vector3.Distance(info.Position,nav.position)>4)return;
             // Seeded from the map seed, the items dropped so far and the kill's x position, so the
             // same state gives the same values.
-            var rng=new System.Random(StartOfRound.Instance.randomMapSeed+budget.Items*7919+(int)(info.Item1.x*31));
+            var rng=new System.Random(StartOfRound.Instance.randomMapSeed+budget.Items*7919+(int)(info.Position.x*31));
             // Tier 2 with PowerLevel 2 or more drops two items, else one; values (upper bound
             // exclusive) are 25–45 for tier 2, 20–35 for tier 1, otherwise 70–100 at PowerLevel 3
             // or more and 10–20 below, then capped by the remaining budget value.
-            int drops=tier==2&&info.Item2>=2?2:1,dropped=0;for(int i=0;i<drops;i++){int value=tier==2?rng.Next(25,46):tier==1?rng.Next(20,36):(info.Item2>=3?rng.Next(70,101):rng.Next(10,21));value=Math.Min(value,budget.RemainingValue(tier));
+            int drops=tier==2&&info.Power>=2?2:1,dropped=0;for(int i=0;i<drops;i++){int value=tier==2?rng.Next(25,46):tier==1?rng.Next(20,36):(info.Power>=3?rng.Next(70,101):rng.Next(10,21));value=Math.Min(value,budget.RemainingValue(tier));
                 if(!budget.CanDrop(tier,value))break;
                 // Items after the first are offset 0.5 units along x; a failed spawn ends the loop
                 // without recording anything.

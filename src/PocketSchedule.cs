@@ -16,7 +16,7 @@ public sealed class PocketSchedule {
   public double Delay(Random rng) { return 30 + 170 * (rng.NextDouble() + rng.NextDouble()) / 2; }
   public (ulong, ulong)? Pair(IEnumerable<ulong> eligible, Random rng) {
     var ids = eligible.Distinct().OrderBy(x => x).ToArray();
-    var pairs = new List<(ulong, ulong, string, double)>();
+    var pairs = new List<(ulong First, ulong Second, string Key, double Weight)>();
     for (var i = 0; i < ids.Length; i++)
       for (var j = i + 1; j < ids.Length; j++) {
         // The ids are sorted, so a pair gets the same key whatever order the input lists them in.
@@ -24,13 +24,13 @@ public sealed class PocketSchedule {
         pairs.Add((ids[i], ids[j], key, key == last ? .25 : key == previous ? .65 : 1));
       }
     if (pairs.Count == 0) return null;
-    var r = rng.NextDouble() * pairs.Sum(p => p.Item4);
+    var r = rng.NextDouble() * pairs.Sum(p => p.Weight);
     foreach (var p in pairs) {
-      r -= p.Item4;
+      r -= p.Weight;
       if (r < 0) {
         previous = last;
-        last = p.Item3;
-        return (p.Item1, p.Item2);
+        last = p.Key;
+        return (p.First, p.Second);
       }
     }
     throw new InvalidOperationException();

@@ -325,7 +325,7 @@ namespace HostEventsChat {
       // enemies.
       if (!Active || elapsed < nextScan) return;
       nextScan = elapsed + 2;
-      foreach (var escaped in escaped.Where(e => e != null && !e.isEnemyDead).ToArray()) if (escaped.OwnerClientId != NetworkManager.Singleton.LocalClientId) escaped.ChangeOwnershipOfEnemy(NetworkManager.Singleton.LocalClientId);
+      foreach (var escapee in escaped.Where(e => e != null && !e.isEnemyDead).ToArray()) if (escapee.OwnerClientId != NetworkManager.Singleton.LocalClientId) escapee.ChangeOwnershipOfEnemy(NetworkManager.Singleton.LocalClientId);
       // The first escape comes at 90 seconds, then one every 45 at most. The count is capped at 3
       // + floor(3 × intensity), so an intensity of 0.7 allows 5.
       if (elapsed < nextEscape || escaped.Count >= 3 + (int)(intensity * 3)) return;

@@ -125,7 +125,7 @@ internal sealed class RoundEncounters
         EnemyVent vent = SafeVent(rm, 18f);
         if (vent == null) return;
         var reference = rm.SpawnEnemyGameObject(vent.floorNode.position, vent.floorNode.eulerAngles.y, 0, OnlyEnemy);
-        if (!reference.TryGet(out NetworkObject id)) return;
+        if (!reference.TryGet(out NetworkObject networkObject)) return;
         // Adds the new enemy to the type's counters and to the round's inside power totals.
         CountEnemy(rm, OnlyEnemy);
         // Records this vent with the current time in the rotation that SafeVent picks from.
@@ -136,7 +136,7 @@ internal sealed class RoundEncounters
         // and the baseline curve value. With no baseline, the live rate is passed for both.
         nextOnlySpawn = elapsed + EventBalance.OnlyInterval(onlyTier, rate,
             baselineRate?.Evaluate(TimeOfDay.Instance.normalizedTimeOfDay) ?? rate);
-        plugin.LogInfo($"ONLY_SPAWN type={OnlyEnemy.enemyName} count={onlySpawns} cap={cap} object={id.NetworkObjectId} vent={vent.GetInstanceID()} pos={vent.floorNode.position}");
+        plugin.LogInfo($"ONLY_SPAWN type={OnlyEnemy.enemyName} count={onlySpawns} cap={cap} object={networkObject.NetworkObjectId} vent={vent.GetInstanceID()} pos={vent.floorNode.position}");
         plugin.Audit.ObserveKind("only", $"native_spawns={onlySpawns}", true);
     }
 
@@ -209,11 +209,11 @@ internal sealed class RoundEncounters
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) || hit.normal.y < .8f) continue;
             GameObject instance = UnityEngine.Object.Instantiate(prefab, hit.point + Vector3.up * .03f,
                 Quaternion.Euler(0, rng.Next(360), 0));
-            NetworkObject id = instance.GetComponent<NetworkObject>();
+            NetworkObject networkObject = instance.GetComponent<NetworkObject>();
             // A prefab without a NetworkObject is destroyed, and the try counts as failed.
-            if (id == null) { UnityEngine.Object.Destroy(instance); continue; }
+            if (networkObject == null) { UnityEngine.Object.Destroy(instance); continue; }
             // points only grows on a successful spawn, so its count is the return value.
-            id.Spawn(true); spawnedProps.Add(id); points.Add(hit.point);
+            networkObject.Spawn(true); spawnedProps.Add(networkObject); points.Add(hit.point);
         }
         return points.Count;
     }
@@ -258,9 +258,9 @@ internal sealed class RoundEncounters
             hit.normal.y < .8f) return false;
         GameObject instance = UnityEngine.Object.Instantiate(prefab,
             hit.point + Vector3.up * .03f, Quaternion.Euler(0, rotation, 0));
-        NetworkObject id = instance.GetComponent<NetworkObject>();
-        if (id == null) { UnityEngine.Object.Destroy(instance); return false; }
-        id.Spawn(true); spawnedProps.Add(id); return true;
+        NetworkObject networkObject = instance.GetComponent<NetworkObject>();
+        if (networkObject == null) { UnityEngine.Object.Destroy(instance); return false; }
+        networkObject.Spawn(true); spawnedProps.Add(networkObject); return true;
     }
 
     /// <summary>
@@ -291,14 +291,14 @@ internal sealed class RoundEncounters
             else if (type.requireNestObjectsToSpawn || !OutdoorPoint(rng, out position, 30f,
                 rm.GetLayermaskForEnemySizeLimit(type))) break;
             var reference = rm.SpawnEnemyGameObject(position, 0, -1, type);
-            if (!reference.TryGet(out NetworkObject id)) break;
+            if (!reference.TryGet(out NetworkObject networkObject)) break;
             // Counted into the outside power totals, unlike CountEnemy, which updates the inside
             // ones.
             type.numberSpawned++; type.hasSpawnedAtLeastOne = true;
             rm.currentOutsideEnemyPower += type.PowerLevel;
             rm.currentOutsideEnemyPowerNoDeaths += type.PowerLevel;
             spawned++;
-            plugin.LogInfo($"EVENT_OUTSIDE type={type.enemyName} object={id.NetworkObjectId} pos={position}");
+            plugin.LogInfo($"EVENT_OUTSIDE type={type.enemyName} object={networkObject.NetworkObjectId} pos={position}");
             if (nest != null) break;
         }
         return spawned;
@@ -366,8 +366,8 @@ internal sealed class RoundEncounters
     /// </summary>
     public void Reset()
     {
-        foreach (NetworkObject id in spawnedProps)
-            if (id != null && id.IsSpawned && Plugin.IsHost) id.Despawn();
+        foreach (NetworkObject networkObject in spawnedProps)
+            if (networkObject != null && networkObject.IsSpawned && Plugin.IsHost) networkObject.Despawn();
         if (OnlyEnemy != null) { OnlyEnemy.numberSpawned = 0; OnlyEnemy.hasSpawnedAtLeastOne = false; }
         spawnedProps.Clear(); armed.Clear(); OnlyEnemy = null; nextOnlySpawn = 0;
         nextArmScan = 0; onlySpawns = 0; vents.Reset(); ventRandom = null;

@@ -36,9 +36,9 @@ internal sealed class ScrapLedger
         Ready = true;
         foreach (NetworkObjectReference reference in references)
         {
-            if (!reference.TryGet(out NetworkObject id)) continue;
-            GrabbableObject grabbable = id.GetComponent<GrabbableObject>();
-            if (grabbable != null) items[id.NetworkObjectId] = grabbable;
+            if (!reference.TryGet(out NetworkObject networkObject)) continue;
+            GrabbableObject grabbable = networkObject.GetComponent<GrabbableObject>();
+            if (grabbable != null) items[networkObject.NetworkObjectId] = grabbable;
         }
     }
 
