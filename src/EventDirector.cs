@@ -290,9 +290,8 @@ namespace HostEventsChat
             // 0.32, so a multiplier of 1.0 becomes 1.32.
             if (chosen.Any(e => e.Harmful))
             {
-                float old = rm.scrapValueMultiplier;
                 appliedCompensation = Compensation;
-                changes.Set("scrapValueMultiplier", () => rm.scrapValueMultiplier, v => rm.scrapValueMultiplier = v, old * (1 + Compensation));
+                changes.Set("scrapValueMultiplier", () => rm.scrapValueMultiplier, v => rm.scrapValueMultiplier = v, rm.scrapValueMultiplier * (1 + Compensation));
             }
             State = "Подготовка высадки"; plugin.Audit.Started(chosen);
             Verify("apply");

@@ -115,7 +115,7 @@ namespace HostEventsChat
                 // Item count by tier: tier 0 orders 1, tier 1 orders 2–3, tier 2 orders 4–6, and
                 // any other tier orders 7–9, because Next's upper bound is exclusive. The count is
                 // never more than the free slots.
-                int capacity = free, count = Math.Min(capacity, tier == 2 ? random.Next(4, 7) : tier == 1 ? random.Next(2, 4) : tier == 0 ? 1 : random.Next(7, 10));
+                int count = Math.Min(free, tier == 2 ? random.Next(4, 7) : tier == 1 ? random.Next(2, 4) : tier == 0 ? 1 : random.Next(7, 10));
                 int budget = tier == 2 ? 220 : tier == 1 ? 100 : tier == 0 ? 35 : 400;
                 // Each candidate keeps its index in buyableItemsList, because the order is sent as
                 // a list of indices.

@@ -37,7 +37,7 @@ internal sealed class EventsWindow : IDisposable
     GUIStyle window, title, body, muted, badge, button, eventTitle;
     readonly Color orange = new(1f, .49f, .12f), pale = new(1f, .78f, .52f), dim = new(.64f, .52f, .39f);
     /// <summary>
-    /// The sizes are in unscaled GUI units; the 36f used below equals two margins.
+    /// The sizes are in unscaled GUI units.
     /// </summary>
     const float Width = 352f, Height = 430f, Margin = 18f;
 
@@ -64,7 +64,7 @@ internal sealed class EventsWindow : IDisposable
             {
                 // The fraction spreads over the free range. At a logical width of 1280 with PanelX
                 // 1: 18 + (1280 - 352 - 36) = 910, so the right edge sits 18 from the screen edge.
-                bounds = new Rect(Margin + plugin.PanelX.Value * Mathf.Max(0f, width - Width - 36f), Margin + plugin.PanelY.Value * Mathf.Max(0f, height - Height - 36f), Width, Height);
+                bounds = new Rect(Margin + plugin.PanelX.Value * Mathf.Max(0f, width - Width - 2 * Margin), Margin + plugin.PanelY.Value * Mathf.Max(0f, height - Height - 2 * Margin), Width, Height);
                 positioned = true;
             }
             // Clamping on every frame pulls the panel back inside the margins after a resolution
@@ -84,8 +84,8 @@ internal sealed class EventsWindow : IDisposable
                 bounds.y = Mathf.Clamp(bounds.y, Margin, Mathf.Max(Margin, height - Height - Margin));
                 // This is the inverse of the mapping used for the first placement; Max(1f) guards
                 // the division.
-                plugin.PanelX.Value = Mathf.Clamp01((bounds.x - Margin) / Mathf.Max(1f, width - Width - 36f));
-                plugin.PanelY.Value = Mathf.Clamp01((bounds.y - Margin) / Mathf.Max(1f, height - Height - 36f));
+                plugin.PanelX.Value = Mathf.Clamp01((bounds.x - Margin) / Mathf.Max(1f, width - Width - 2 * Margin));
+                plugin.PanelY.Value = Mathf.Clamp01((bounds.y - Margin) / Mathf.Max(1f, height - Height - 2 * Margin));
                 moved = false;
             }
         }
@@ -128,7 +128,7 @@ internal sealed class EventsWindow : IDisposable
             GUILayout.Label(T($"НАКАЛ {director.Intensity:P0}", $"INTENSITY {director.Intensity:P0}"), muted);
             GUILayout.EndHorizontal();
             Rect strip = GUILayoutUtility.GetRect(1f, 4f, GUILayout.ExpandWidth(true));
-            Fill(new Rect(strip.x, strip.y, strip.width, strip.height), new Color(.20f, .12f, .05f));
+            Fill(strip, new Color(.20f, .12f, .05f));
             // The orange fill is proportional to Intensity: 0.35 fills 35% of the strip and shows
             // as 35% through P0.
             Fill(new Rect(strip.x, strip.y, strip.width * (float)director.Intensity, strip.height), orange);

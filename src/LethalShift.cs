@@ -249,7 +249,7 @@ namespace HostEventsChat {
             // Event-tagged notices are held back when warnings are off or the briefing is partial;
             // other notices still pass unless the summary is hidden.
             if(Director.SummaryHidden || ((Director.NoWarnings||Director.PartialBriefing)&&(text.StartsWith("[Ивент",StringComparison.Ordinal)||text.StartsWith("[Event",StringComparison.Ordinal))))return;
-            if(!IsHost||!enabledChat.Value||text.Length>48||pending.Count>=2)return;
+            if(!IsHost||!enabledChat.Value||text.Length>CompactSummary.Limit||pending.Count>=2)return;
             // The 48-character limit applies before tinting; each notice also pushes the expiry
             // out, giving any queued round messages more time.
             pending.Enqueue(CompactSummary.Tint(text,"#7ADCE8"));expires=Time.unscaledTime+15f;

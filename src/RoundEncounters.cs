@@ -113,8 +113,8 @@ internal sealed class RoundEncounters
         int cap = EventBalance.OnlyCap(onlyTier, intensity,
             rm.currentLevel.maxEnemyPowerCount - baselineBudget, OnlyEnemy.PowerLevel);
         // Counts every living inside enemy of any type against the cap, not only the chosen type.
-        int alive = rm.SpawnedEnemies.Where(e => e != null && !e.isEnemyDead &&
-            !e.enemyType.isOutsideEnemy && !e.enemyType.isDaytimeEnemy).ToArray().Length;
+        int alive = rm.SpawnedEnemies.Count(e => e != null && !e.isEnemyDead &&
+            !e.enemyType.isOutsideEnemy && !e.enemyType.isDaytimeEnemy);
         // Three limits stop a spawn: living inside enemies at the cap, the event's own total, or
         // the type's MaxCount. The event total is 8/16/24 by tier plus intensity*8, so tier 2 at
         // intensity 0.5 allows 20.
