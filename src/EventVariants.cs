@@ -82,7 +82,7 @@ internal static class EventVariants
         // least three lines or the call throws. Each tier starts 7 days after the previous one.
         // Harmful events gain one risk point per tier, while harmless ones get zero risk and zero
         // in the later tier slot. need is copied to every tier unchanged.
-        void de(string id, string name, string english, string kind, string target, bool harmful, string[] ru, string[] en, int startDay, int baseRisk, string need = "")
+        void AddTiers(string id, string name, string english, string kind, string target, bool harmful, string[] ru, string[] en, int startDay, int baseRisk, string need = "")
         {
             for (var tier = 1; tier <= 3; tier++)
             {
@@ -96,43 +96,43 @@ internal static class EventVariants
         }
         // Because this event is harmless, all three tiers carry risk 0. With start day 0 they open
         // on days 0, 7 and 14, and every tier carries the "terminal" requirement.
-        de("free_order", "Заказ за счёт Компании", "Company delivery", "delivery", "", false,
+        AddTiers("free_order", "Заказ за счёт Компании", "Company delivery", "delivery", "", false,
             new[] { "Бесплатный случайный заказ: 2–3 инструмента.", "Бесплатный набор из 4–6 инструментов разных видов.", "Бесплатная крупная поставка: 7–9 предметов, с дорогим инструментом." },
             new[] { "Free random order: 2–3 tools.", "Free mixed order: 4–6 tools.", "Free bulk order: 7–9 items, including an advanced tool." }, 0, 0, "terminal");
-        de("nesting_season", "Сезон гнездования", "Nesting season", "nesting", "Baboon hawk", true,
+        AddTiers("nesting_season", "Сезон гнездования", "Nesting season", "nesting", "Baboon hawk", true,
             new[] { "Пара бабуинов через 90 с; лома +10%.", "Две стаи по 2–3 бабуина: 90 и 210 с; лома +15%.", "Три стаи по 3 бабуина: 90, 180 и 270 с; лома +20%." },
             new[] { "2 baboon hawks at 90s; scrap amount +10%.", "Two packs of 2–3 hawks at 90/210s; scrap +15%.", "Three packs of 3 hawks at 90/180/270s; scrap +20%." }, 3, 2);
-        de("hungry_forest", "Голодный лес", "Hungry forest", "forest", "ForestGiant", true,
+        AddTiers("hungry_forest", "Голодный лес", "Hungry forest", "forest", "ForestGiant", true,
             new[] { "Один дополнительный гигант в середине дня.", "Один гигант раньше; второй — после середины дня.", "Три гиганта по очереди: ранний, дневной и вечерний." },
             new[] { "One extra giant at mid-day.", "One early giant and one after mid-day.", "Three spaced giants: early, mid-day and evening." }, 5, 3);
-        de("early_hunt", "Ранняя охота", "Early hunt", "early_hunt", "MouthDog", true,
+        AddTiers("early_hunt", "Ранняя охота", "Early hunt", "early_hunt", "MouthDog", true,
             new[] { "Одна собака через 75 с.", "Две собаки через 75 с; ещё одна днём.", "По две собаки через 60 и 180 с; третья волна вечером." },
             new[] { "One dog after 75s.", "Two dogs after 75s, one more at mid-day.", "Two dogs at 60/180s, and an evening wave." }, 3, 2);
-        de("danger_cache", "Опасный клад", "Dangerous cache", "cache", "", true,
+        AddTiers("danger_cache", "Опасный клад", "Dangerous cache", "cache", "", true,
             new[] { "Один уличный клад среди 4 мин.", "Два клада: мины и турель охраняют каждый.", "Три клада: плотное минное кольцо и турели." },
             new[] { "One outdoor cache guarded by 4 mines.", "Two caches, each guarded by mines and a turret.", "Three caches with mine rings and turrets." }, 3, 2);
-        de("old_masters", "Старые хозяева", "Old masters", "old_masters", "RadMech", true,
+        AddTiers("old_masters", "Старые хозяева", "Old masters", "old_masters", "RadMech", true,
             new[] { "Пробуждает одного спящего Old Bird через 120 с.", "Пробуждает по одному Old Bird через 75 и 180 с.", "Пробуждает до трёх Old Birds по очереди с 60-й секунды." },
             new[] { "Wakes one dormant Old Bird after 120s.", "Wakes one Old Bird at 75s and another at 180s.", "Wakes up to 3 Old Birds, starting at 60s." }, 8, 3);
-        de("crossfire", "Перекрёстный огонь", "Crossfire", "crossfire", "", true,
+        AddTiers("crossfire", "Перекрёстный огонь", "Crossfire", "crossfire", "", true,
             new[] { "Две уличные огневые точки: турель и 2 мины.", "Три огневые точки; дополнительные мины через 180 с.", "Две точки вначале; ещё две появляются через 150 с." },
             new[] { "Two outdoor strongpoints: a turret and 2 mines each.", "Three strongpoints; extra mines at 180s.", "Two initial strongpoints; two more at 150s." }, 6, 3);
-        de("last_push", "Последний рывок", "Last push", "last_push", "MouthDog", true,
+        AddTiers("last_push", "Последний рывок", "Last push", "last_push", "MouthDog", true,
             new[] { "Вечером появляется пара собак; выжившим премия 100.", "Две вечерние волны собак; выжившим премия 180.", "Две волны собак и гигант; выжившим премия 260." },
             new[] { "An evening dog pack; survivors earn 100 credits.", "Two evening dog waves; survivors earn 180.", "Two dog waves and a giant; survivors earn 260." }, 5, 2);
-        de("ship_blackout", "Авария корабля", "Ship blackout", "ship_failure", "", true,
+        AddTiers("ship_blackout", "Авария корабля", "Ship blackout", "ship_failure", "", true,
             new[] { "Свет корабля и терминал отключены на 60 с после первой минуты.", "Свет, терминал и телепорты отключены на 90 с в середине дня.", "Две аварии по 90 с: свет, терминал и телепорты." },
             new[] { "Ship lights and terminal disabled for 60s after the first minute.", "Ship lights, terminal and teleporters disabled for 90s at mid-day.", "Two 90s ship blackouts: lights, terminal and teleporters." }, 2, 2, "terminal");
-        // Added as one entry rather than through de, so it has no lower tiers. It sits at tier 3
-        // with risk 5 from day 12, in its own family.
+        // Added as one entry rather than through AddTiers, so it has no lower tiers. It sits at
+        // tier 3 with risk 5 from day 12, in its own family.
         result.Add(new("infection", "Тихое заражение", "Эксперимент: от 3 живых игроков; одинокий сотрудник становится ИИ-мимиком с 8 HP. Маска остаётся.", true, "infection", 12, "Masked", "infection", 3, 5, 3, "", "Silent infection", "Experimental: 3+ survivors; an isolated player becomes an AI mimic with 8 HP. Native mask remains."));
-        de("scattered_cargo", "Рассыпавшийся груз", "Scattered cargo", "outdoor_loot", "", false,
+        AddTiers("scattered_cargo", "Рассыпавшийся груз", "Scattered cargo", "outdoor_loot", "", false,
             new[] { "6–8 предметов лома разбросаны на улице.", "Три небольшие группы уличного лута: до 9 предметов.", "Две партии по 6 предметов: после посадки и через 150 с, дальше от корабля." },
             new[] { "6–8 scrap items scattered outside.", "Three outdoor scrap clusters: up to 9 items.", "Two batches of 6 items: after landing and at 150s, farther from the ship." }, 0, 0);
-        de("hunting_trophies", "Охотничьи трофеи", "Hunting trophies", "trophies", "", false,
+        AddTiers("hunting_trophies", "Охотничьи трофеи", "Hunting trophies", "trophies", "", false,
             new[] { "Боевые монстры роняют лом; до 6 предметов и 180 стоимости за высадку.", "Сильные монстры роняют по 2 предмета; общий предел 8 предметов и 320 стоимости.", "Редкие дорогие трофеи с сильных монстров; общий предел 8 предметов и 500 стоимости." },
             new[] { "Combat enemies drop scrap; cap 6 items and 180 total value.", "Strong enemies drop 2 items; cap 8 items and 320 total value.", "Strong enemies drop valuable trophies; cap 8 items and 500 total value." }, 1, 0, "combat");
-        de("inside_out", "Чужая территория", "Inside out", "swap", "", true,
+        AddTiers("inside_out", "Чужая территория", "Inside out", "swap", "", true,
             new[] { "Эксперимент: поддерживаемые внутренние и уличные угрозы меняются зонами, редкие патрули.", "Эксперимент: обмен зонами с более частым пополнением обеих сторон.", "Эксперимент: плотные встречные волны в обеих зонах, с отдельными лимитами." },
             new[] { "Experimental: supported indoor/outdoor threats swap zones; sparse patrols.", "Experimental: swapped zones with frequent reinforcements on both sides.", "Experimental: dense waves in both swapped zones, with separate caps." }, 8, 3);
         // A single entry of kind "fragile", which is the kind FragileCargo looks for before
@@ -142,24 +142,24 @@ internal static class EventVariants
         // Appends one untiered, harmless add-on available from day 0, with no target, risk or
         // tier. An empty family falls back to "addon_" plus the id, so purchase_coupon, which
         // passes "" explicitly, lands in family "addon_purchase_coupon".
-        void df(string id, string name, string enName, string description, string enDescription, string kind, string family = "", string need = "")
+        void AddAddon(string id, string name, string enName, string description, string enDescription, string kind, string family = "", string need = "")
         {
             result.Add(new(id, name, description, false, kind, 0, "", family.Length > 0 ? family : "addon_" + id, 0, 0, 0, need, enName, enDescription));
         }
         // The three briefing add-ons share the "addon_briefing" family, while the others each get
         // a family of their own.
-        df("hidden_briefing", "Засекреченная сводка", "Classified briefing", "Названия событий скрыты в чате и окне паузы.", "Event names are hidden in chat and the pause panel.", "addon_hidden", "addon_briefing");
-        df("late_briefing", "Задержка связи", "Delayed briefing", "Список событий появится только через 90 с.", "The event list arrives after 90s.", "addon_late", "addon_briefing");
-        df("broken_briefing", "Оборванная сводка", "Broken briefing", "Из основных событий известно только одно.", "Only one main event is disclosed.", "addon_partial", "addon_briefing");
-        df("no_warnings", "Без предупреждений", "No warnings", "Нет предварительных предупреждений о волнах и отключениях.", "No advance swarm or blackout warnings.", "addon_no_warnings");
-        df("forewarning", "Прогноз диспетчера", "Dispatcher forecast", "Диспетчер кратко сообщает общий уровень риска.", "Dispatch reports the overall risk level.", "addon_forecast");
-        df("voltage_dip", "Просадка напряжения", "Voltage dip", "Через 90 с свет объекта погаснет на 8 с.", "Facility lights go out for 8s after 90s.", "addon_flicker");
-        df("small_bonus", "Мелкая премия", "Small bonus", "Компания добавляет 30 общих кредитов.", "The Company grants 30 shared credits.", "addon_bonus");
+        AddAddon("hidden_briefing", "Засекреченная сводка", "Classified briefing", "Названия событий скрыты в чате и окне паузы.", "Event names are hidden in chat and the pause panel.", "addon_hidden", "addon_briefing");
+        AddAddon("late_briefing", "Задержка связи", "Delayed briefing", "Список событий появится только через 90 с.", "The event list arrives after 90s.", "addon_late", "addon_briefing");
+        AddAddon("broken_briefing", "Оборванная сводка", "Broken briefing", "Из основных событий известно только одно.", "Only one main event is disclosed.", "addon_partial", "addon_briefing");
+        AddAddon("no_warnings", "Без предупреждений", "No warnings", "Нет предварительных предупреждений о волнах и отключениях.", "No advance swarm or blackout warnings.", "addon_no_warnings");
+        AddAddon("forewarning", "Прогноз диспетчера", "Dispatcher forecast", "Диспетчер кратко сообщает общий уровень риска.", "Dispatch reports the overall risk level.", "addon_forecast");
+        AddAddon("voltage_dip", "Просадка напряжения", "Voltage dip", "Через 90 с свет объекта погаснет на 8 с.", "Facility lights go out for 8s after 90s.", "addon_flicker");
+        AddAddon("small_bonus", "Мелкая премия", "Small bonus", "Компания добавляет 30 общих кредитов.", "The Company grants 30 shared credits.", "addon_bonus");
         // Shares kind "delivery" with free_order but sits in its own family, "addon_parcel".
-        df("small_parcel", "Посылка диспетчера", "Dispatcher parcel", "Бесплатная доставка одного недорогого инструмента.", "Free delivery of one inexpensive tool.", "delivery", "addon_parcel", "terminal");
-        df("loose_lock", "Разболтанный замок", "Loose lock", "Одна обычная запертая дверь будет отперта.", "One locked ordinary door is unlocked.", "addon_unlock");
-        df("minor_insurance", "Малая страховка", "Minor insurance", "Если кто-то погибнет, а другой вернётся, выплата 40.", "40 credits if someone dies and another survivor returns.", "addon_insurance");
-        df("purchase_coupon", "Купон Компании", "Company coupon", "Первая покупка инструментов вернёт до 30 кредитов.", "The first tool purchase refunds up to 30 credits.", "addon_cashback", "", "terminal");
+        AddAddon("small_parcel", "Посылка диспетчера", "Dispatcher parcel", "Бесплатная доставка одного недорогого инструмента.", "Free delivery of one inexpensive tool.", "delivery", "addon_parcel", "terminal");
+        AddAddon("loose_lock", "Разболтанный замок", "Loose lock", "Одна обычная запертая дверь будет отперта.", "One locked ordinary door is unlocked.", "addon_unlock");
+        AddAddon("minor_insurance", "Малая страховка", "Minor insurance", "Если кто-то погибнет, а другой вернётся, выплата 40.", "40 credits if someone dies and another survivor returns.", "addon_insurance");
+        AddAddon("purchase_coupon", "Купон Компании", "Company coupon", "Первая покупка инструментов вернёт до 30 кредитов.", "The first tool purchase refunds up to 30 credits.", "addon_cashback", "", "terminal");
         return result.ToArray();
     }
 }
